@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace RsnBimDownloadModels {
+    public partial class App : Application {
+    }
+}

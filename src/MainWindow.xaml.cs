@@ -393,9 +393,9 @@ namespace RsnBimDownloadModels {
 
                     if(!File.Exists(toolPath)) {
                         System.Windows.MessageBox.Show("RevitServerTool не найден");
-                        // This return ends the whole background lambda; processes already started
-                        // keep running.
-                        return;
+                        // This break skips the remaining models; the last block still waits for the
+                        // tools already started, removes the empty placeholders and enables the window.
+                        break;
                     }
 
                     var processStartInfo = new ProcessStartInfo(toolPath, "createLocalRvt " + QuoteArgument(modelRvtPath) + " -s " + QuoteArgument(rsserverName) + " -d " + QuoteArgument(saveto) + " -o") {

@@ -1,5 +1,3 @@
-using RsnBimDownloadModels;
-
 using Xunit;
 
 namespace RsnBimDownloadModels.Tests {

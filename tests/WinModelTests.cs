@@ -1,5 +1,3 @@
-using RsnBimDownloadModels;
-
 using System.Collections.ObjectModel;
 using Xunit;
 

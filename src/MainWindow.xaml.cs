@@ -202,7 +202,7 @@ namespace RsnBimDownloadModels {
                 FolderContents folderContent = parentItem.Server.GetFolderContents(parentItem.Path, 1);
 
                 foreach(Folder dir in folderContent.Folders) {
-                    var _ = new FileItem {
+                    var folderItem = new FileItem {
                         IsUnLocked = true,
                         Name = System.IO.Path.GetFileName(dir.Path),
                         Path = dir.Path,
@@ -213,11 +213,11 @@ namespace RsnBimDownloadModels {
                         Server = parentItem.Server
                     };
 
-                    parentItem.AddChildren(_);
+                    parentItem.AddChildren(folderItem);
                 }
 
                 foreach(Model file in folderContent.Models) {
-                    var _ = new FileItem {
+                    var modelItem = new FileItem {
                         IsUnLocked = file.LockState == LockState.Unlocked,
                         Name = file.Name,
                         Path = file.Path,
@@ -230,7 +230,7 @@ namespace RsnBimDownloadModels {
                         LastModified = parentItem.Server.GetModelInfo(file.Path).DateModified
                     };
                     
-                    parentItem.AddChildren(_);
+                    parentItem.AddChildren(modelItem);
                 }
 
                 parentItem.IsNotLoaded = false;
@@ -263,7 +263,7 @@ namespace RsnBimDownloadModels {
                 FolderContents folderContent = parentItem.Server.GetFolderContents(parentItem.Path, 1);
 
                 foreach(Folder dir in folderContent.Folders) {
-                    FileItem _ = new FileItem {
+                    FileItem folderItem = new FileItem {
                         IsUnLocked = true,
                         Name = System.IO.Path.GetFileName(dir.Path),
                         Path = dir.Path,
@@ -274,15 +274,15 @@ namespace RsnBimDownloadModels {
                         Server = parentItem.Server
                     };
 
-                    parentItem.AddChildren(_);
+                    parentItem.AddChildren(folderItem);
                     // Each new folder is filled before its next sibling, so the load makes one
                     // server call per folder.
-                    await AddDirectoriesAndFiles2(_);
+                    await AddDirectoriesAndFiles2(folderItem);
                 }
 
                 // Models added in this pass get no LastModified, unlike first-level models.
                 foreach(Model file in folderContent.Models) {
-                    FileItem _ = new FileItem {
+                    FileItem modelItem = new FileItem {
                         IsUnLocked = file.LockState == LockState.Unlocked,
                         Name = file.Name,
                         Path = file.Path,
@@ -294,7 +294,7 @@ namespace RsnBimDownloadModels {
                         IsNotLoaded = false
                     };
 
-                    parentItem.AddChildren(_);
+                    parentItem.AddChildren(modelItem);
                 }
 
                 parentItem.IsNotLoaded = false;
@@ -441,9 +441,9 @@ namespace RsnBimDownloadModels {
 
                 // A file that is still empty was never written by the tool, so it is removed.
                 foreach(string fi in filesFullName) {
-                    FileInfo _ = new FileInfo(fi);
-                    if(_.Length == 0) {
-                        _.Delete();
+                    FileInfo fileInfo = new FileInfo(fi);
+                    if(fileInfo.Length == 0) {
+                        fileInfo.Delete();
                     }
                 }
 

@@ -179,7 +179,7 @@ namespace RsnBimDownloadModels {
         /// </summary>
         private async Task<FileItem> LoadFilesAndFolders() {
             try {
-                await AddDirectoriesAndFiles2(winModel.TreeViewItem);
+                await AddDirectoriesAndFiles(winModel.TreeViewItem);
                 return winModel.TreeViewItem;
             }
             catch(Exception error) {
@@ -245,7 +245,7 @@ namespace RsnBimDownloadModels {
         /// Добавляет все файлы и папки
         /// </summary>
         /// <param name="parentItem"></param>
-        private async Task AddDirectoriesAndFiles2(FileItem parentItem) {
+        private async Task AddDirectoriesAndFiles(FileItem parentItem) {
             // The lookup starts from the root and matches by path. An already loaded folder, and
             // the root itself, are not requested again; only their children are descended into.
             try {
@@ -254,7 +254,7 @@ namespace RsnBimDownloadModels {
                 if(found != null) {
                     if(!found.IsNotLoaded || found.Path == winModel.TreeViewItem.Path) { // Если нашли ранее загруженную папку, то перемещаемся только внутрь
                         foreach(FileItem child in found.Children) {
-                            await AddDirectoriesAndFiles2(child);
+                            await AddDirectoriesAndFiles(child);
                         }
                         return;
                     }
@@ -277,7 +277,7 @@ namespace RsnBimDownloadModels {
                     parentItem.AddChildren(folderItem);
                     // Each new folder is filled before its next sibling, so the load makes one
                     // server call per folder.
-                    await AddDirectoriesAndFiles2(folderItem);
+                    await AddDirectoriesAndFiles(folderItem);
                 }
 
                 // Models added in this pass get no LastModified, unlike first-level models.

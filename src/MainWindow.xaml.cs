@@ -66,7 +66,6 @@ namespace RsnBimDownloadModels {
                     };
                 })
                 .Where(s => s.servers.Count > 0)
-                .ToList()
                 .SelectMany(s => s.servers.Select(se => new RsServer { Name = se, Version = s.version }));
 
             // Entries are ordered by version first, then by name within each version.
@@ -324,10 +323,7 @@ namespace RsnBimDownloadModels {
 
             if(folderDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
             var distFolder = folderDialog.SelectedPath;
-            bool createFolders = false;
-            if(cbCreateFolders.IsChecked ?? false) {
-                createFolders = true;
-            }
+            bool createFolders = cbCreateFolders.IsChecked ?? false;
 
             int errors = 0;
             int modelsCount = selectedModels.Count();
@@ -368,7 +364,7 @@ namespace RsnBimDownloadModels {
                         // Drops the file name: "PROJ\SUB\A.RVT" gives "PROJ\SUB". A model at the
                         // server root gives an empty folder, so it lands directly in the chosen
                         // folder.
-                        var folderInServer = System.IO.Path.Combine(modelRvtPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Skip(1).Reverse().ToList().ToArray());
+                        var folderInServer = System.IO.Path.Combine(modelRvtPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Skip(1).Reverse().ToArray());
                         System.IO.Directory.CreateDirectory(System.IO.Path.Combine(distFolder, folderInServer));
                         saveto = System.IO.Path.Combine(distFolder, folderInServer, modelName);
                     }
@@ -377,8 +373,8 @@ namespace RsnBimDownloadModels {
                     // "A(002).rvt" and so on.
                     int d = 1;
                     while(System.IO.File.Exists(saveto)) {
-                        string tmp = System.IO.Path.GetFileNameWithoutExtension(modelName) + "(" + (d++).ToString().PadLeft(3, '0') + ")" + System.IO.Path.GetExtension(modelName); ;
-                        saveto = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(saveto), tmp);
+                        string numberedName = System.IO.Path.GetFileNameWithoutExtension(modelName) + "(" + (d++).ToString().PadLeft(3, '0') + ")" + System.IO.Path.GetExtension(modelName);
+                        saveto = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(saveto), numberedName);
                     }
 
                     
@@ -411,7 +407,7 @@ namespace RsnBimDownloadModels {
                     // Idle priority gives the tools CPU time only when nothing else needs it.
                     pr.PriorityClass = ProcessPriorityClass.Idle;
                     pr.Exited += (s, ev) => {
-                        var p = (s as Process);
+                        var p = s as Process;
                         // Success is judged only by this text on standard output, not by the exit
                         // code.
                         if(!p.StandardOutput.ReadToEnd().Contains("is successfully created")) {

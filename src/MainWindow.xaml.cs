@@ -99,7 +99,9 @@ namespace RsnBimDownloadModels {
                         // starts.
                         winModel.TreeViewItem = LoadFilesAndFoldersFirst(selectedServer).Result;
                         winModel.TreeViewItem = LoadFilesAndFolders().Result;
-                        winModel.AddToCache(selectedServer.DisplayName, winModel.TreeViewItem);
+                        // A failed load gives an empty item with no server; it is not cached, so
+                        // the next selection asks the server again.
+                        if(winModel.TreeViewItem.Server != null) winModel.AddToCache(selectedServer.DisplayName, winModel.TreeViewItem);
                     });
 
                     

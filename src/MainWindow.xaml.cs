@@ -413,7 +413,7 @@ namespace RsnBimDownloadModels {
                         // Success is judged only by this text on standard output, not by the exit
                         // code.
                         if(!p.StandardOutput.ReadToEnd().Contains("is successfully created")) {
-                            errors++;
+                            Interlocked.Increment(ref errors);
                         }
 
                         

@@ -652,9 +652,11 @@ namespace RsnBimDownloadModels {
 
         /// <summary>
         /// Whitespace-only text restores the full tree. Otherwise the result of Copy() is filtered
-        /// and shown, and TreeViewItem is shown again once the text is cleared.
+        /// and shown, and TreeViewItem is shown again once the text is cleared. Before a server is
+        /// chosen there is no tree to filter.
         /// </summary>
         private void tbTvFilter_TextChanged(object sender, TextChangedEventArgs e) {
+            if(winModel.TreeViewItem == null) return;
             var filter = tbTvFilter.Text;
 
             if(string.IsNullOrWhiteSpace(filter)) {
